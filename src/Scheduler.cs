@@ -21,12 +21,10 @@ using System.Linq;
 using System.Net.Mail;
 using System.Collections.Generic;
 using DorbeNor.Enova.ImportZLA.XmlModels;
-using Soneta.KadryPlace.ArchiwumEvents;
 using Task = Soneta.Business.Db.Task;
 using Soneta.Tools;
 using Syncfusion.Compression.Zip;
 using ClosedXML.Excel;
-using Soneta.KadryPlace.LiczenieListPlaceEvents;
 using ExcelEncryptor;
 using System.Runtime.InteropServices;
 namespace DorbeNor.Enova.ImportZLA
@@ -41,7 +39,7 @@ namespace DorbeNor.Enova.ImportZLA
         /// </summary>
         static Scheduler()
         {
-            LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(typeof(Scheduler)).Location) + @"\NLog.config");
+            LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(typeof(Scheduler)).Location) + "/NLog.config");
             LogManager.Configuration.AddTarget("EnovaLog", new NLog.Targets.MemoryTarget() { Layout = NLog.Layouts.Layout.FromString("${longdate} ${message}") });
             LogManager.Configuration.RemoveTarget(nameof(ZlaApp));
             LogManager.Configuration.AddTarget(nameof(ZlaApp), new NLog.Targets.MemoryTarget() { Layout = NLog.Layouts.Layout.FromString("${longdate} ${message}") });
@@ -239,7 +237,7 @@ namespace DorbeNor.Enova.ImportZLA
         }
 
         /// <summary>
-        /// Writes to SaveLocation\Logi\Raport_log_ followed by the day and .xlsx. File.Create
+        /// Writes to SaveLocation/Logi/Raport_log_ followed by the day and .xlsx. File.Create
         /// overwrites a file from the same day, so only the last run of each day is kept. The Logi
         /// directory must exist, or File.Create throws; the exception is printed and rethrown.
         /// </summary>
@@ -248,7 +246,7 @@ namespace DorbeNor.Enova.ImportZLA
             try
             {
                 ZlaEnovaConfig config = new ZlaEnovaConfig(session);
-                var fileName = config.SaveLocation + @"\Logi\Raport_log_" + Date.Today.ToString("dd.MM.yyyy") + ".xlsx";
+                var fileName = config.SaveLocation + "/Logi/Raport_log_" + Date.Today.ToString("dd.MM.yyyy") + ".xlsx";
                 using var stream = File.Create(fileName);
                 // Rewinds so that the copy starts at the first byte whatever the caller's
                 // position.

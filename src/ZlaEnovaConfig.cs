@@ -5,7 +5,6 @@
  */
 using System;
 using Soneta.Business;
-using Soneta.CRM;
 using Soneta.Kadry;
 using Soneta.Kalend;
 using Soneta.Types;
@@ -82,7 +81,7 @@ namespace DorbeNor.Enova.ImportZLA
 
         /// <summary>
         /// The empty default skips the raw XML copies and makes the disk copy's path start at
-        /// "\Logi".
+        /// "/Logi".
         /// </summary>
         public string SaveLocation
         {

@@ -5,7 +5,6 @@
  * enumerating.
  */
 using Soneta.Business;
-using Soneta.CRM;
 using Soneta.Kadry;
 using Soneta.Kalend;
 using Soneta.Types;

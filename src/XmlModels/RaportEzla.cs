@@ -268,3 +268,83 @@ namespace DorbeNor.Enova.ImportZLA.XmlModels
         public string? LiczbaDokumentowEzla { get; set; }
     }
 }
+
+namespace DorbeNor.Enova.ImportZLA.XmlModels
+{
+    [XmlRootAttribute(ElementName = "raportEzla")]
+    public class RaportEzla
+    {
+        [XmlElement(ElementName = "daneRaportu")]
+        public DaneRaportu? DaneRaportu { get; set; }
+
+        [XmlElement(ElementName = "dokumentyEzla")]
+        public System.Collections.Generic.List<DokumentyEzla> DokumentyEzla { get; set; } = new System.Collections.Generic.List<DokumentyEzla>();
+
+        /// <summary>
+        /// No XML declaration is written: a string writer would declare utf-16, and a copy saved
+        /// as UTF-8 would then fail to load again.
+        /// </summary>
+        public static string Serialize(object obj)
+        {
+            using var writer = new System.IO.StringWriter();
+            using (var xmlWriter = System.Xml.XmlWriter.Create(writer, new System.Xml.XmlWriterSettings { OmitXmlDeclaration = true, Indent = true }))
+            {
+                new XmlSerializer(obj.GetType()).Serialize(xmlWriter, obj);
+            }
+            return writer.ToString();
+        }
+
+        public static T Deserialize<T>(System.IO.Stream stream) => (T)new XmlSerializer(typeof(T)).Deserialize(stream);
+
+        public static T Deserialize<T>(string path)
+        {
+            using var stream = System.IO.File.OpenRead(path);
+            return Deserialize<T>(stream);
+        }
+    }
+
+    [XmlRootAttribute(ElementName = "dokumentyEzla")]
+    public class DokumentyEzla
+    {
+        [XmlElement(ElementName = "daneUbezpieczonego")]
+        public DaneUbezpieczonego? DaneUbezpieczonego { get; set; }
+
+        [XmlElement(ElementName = "daneDokumentu")]
+        public DaneDokumentu? DaneDokumentu { get; set; }
+    }
+
+    [XmlRootAttribute(ElementName = "daneUbezpieczonego")]
+    public class DaneUbezpieczonego
+    {
+        [XmlElement(ElementName = "pesel")]
+        public string? Pesel { get; set; }
+
+        [XmlElement(ElementName = "paszport")]
+        public string? Paszport { get; set; }
+    }
+
+    [XmlRootAttribute(ElementName = "okresZwolnienia")]
+    public class OkresZwolnienia
+    {
+        [XmlElement(ElementName = "dataOd")]
+        public string? DataOd { get; set; }
+
+        [XmlElement(ElementName = "dataDo")]
+        public string? DataDo { get; set; }
+    }
+
+    [XmlRootAttribute(ElementName = "okresWSzpitalu")]
+    public class OkresWSzpitalu
+    {
+        [XmlElement(ElementName = "dataOd")]
+        public string? DataOd { get; set; }
+
+        [XmlElement(ElementName = "dataDo")]
+        public string? DataDo { get; set; }
+    }
+
+    [XmlRootAttribute(ElementName = "platnik")]
+    public class Platnik
+    {
+    }
+}
