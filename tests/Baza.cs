@@ -50,7 +50,7 @@ namespace DorbeNor.Enova.ImportZLA.Tests
             KadryModule.GetInstance(Session).Pracownicy.WgPESEL[pesel].Single().Nieobecnosci
                 .GetIntersectedRows(new FromTo(new Date(2000, 1, 1), new Date(2100, 1, 1))).Cast<NieobecnośćPracownika>().ToArray();
 
-        public static DokumentyEzla Dokument(string pesel, string od, string @do, string numer = "1", string kodPokrewienstwa = null, string dataUrodzenia = null, string status = "wystawione")
+        public static DokumentyEzla Dokument(string pesel, string od, string @do, string numer = "1", string kodPokrewienstwa = null, string dataUrodzenia = null, string status = "wystawione", string szpitalOd = null, string szpitalDo = null)
         {
             return new DokumentyEzla
             {
@@ -62,7 +62,7 @@ namespace DorbeNor.Enova.ImportZLA.Tests
                     Status = status,
                     DataWystawienia = od,
                     OkresZwolnienia = new OkresZwolnienia { DataOd = od, DataDo = @do },
-                    OkresWSzpitalu = new OkresWSzpitalu(),
+                    OkresWSzpitalu = new OkresWSzpitalu { DataOd = szpitalOd, DataDo = szpitalDo },
                     KodPokrewienstwa = kodPokrewienstwa,
                     DataUrodzeniaOsoby = dataUrodzenia,
                     KodChorobyA = "j06"

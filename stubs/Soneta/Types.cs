@@ -132,13 +132,13 @@ namespace Soneta.Types
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>Years, months and days of a period counted with both ends included.</summary>
+    /// <summary>Whole years, months and days from From up to To, as an age on the day To.</summary>
     public class StazPracy
     {
         public StazPracy(FromTo okres)
         {
             DateTime od = new DateTime(okres.From.Year, okres.From.Month, okres.From.Day);
-            DateTime koniec = new DateTime(okres.To.Year, okres.To.Month, okres.To.Day).AddDays(1);
+            DateTime koniec = new DateTime(okres.To.Year, okres.To.Month, okres.To.Day);
             int miesiace = (koniec.Year - od.Year) * 12 + koniec.Month - od.Month;
             if (od.AddMonths(miesiace) > koniec)
                 miesiace--;
