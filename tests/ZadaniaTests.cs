@@ -65,9 +65,11 @@ namespace DorbeNor.Enova.ImportZLA.Tests
             var opieka = Assert.Single(baza.Nieobecnosci("85020254321"));
             Assert.Equal((baza.Opieka, new FromTo(new Date(2024, 3, 11), new Date(2024, 3, 15)), "ZA102", PrzyczynaZwolnienia.OpiekaNadDzieckiemDo14Roku),
                 (opieka.Definicja, opieka.Okres, opieka.Zwolnienie.Numer, opieka.Zwolnienie.Przyczyna));
-            var mail = Assert.Single(smtp.ReceivedEmail);
-            Assert.Contains($"Raport {Date.Today}.xlsx", mail.Data);
-            using var raport = new XLWorkbook(Path.Combine(folder, "Logi", "Raport_log_" + Date.Today.ToString("dd.MM.yyyy") + ".xlsx"));
+            string kopia = Path.Combine(folder, "Logi", "Raport_log_" + Date.Today.ToString("dd.MM.yyyy") + ".xlsx");
+            string mail = Assert.Single(smtp.ReceivedEmail).Data.Replace("\r\n", "");
+            Assert.Contains($"Raport {Date.Today}.xlsx", mail);
+            Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(kopia)), mail);
+            using var raport = new XLWorkbook(kopia);
             var wiersze = raport.Worksheet(1).RowsUsed().Skip(1).Select(w => w.Cell(2).GetString() + "|" + w.Cell(3).GetString()).ToArray();
             Assert.Equal(Scheduler.Raport.Select(r => r.Pracownik + "|" + r.Opis), wiersze);
             Assert.Equal(2, wiersze.Length);
@@ -94,7 +96,7 @@ namespace DorbeNor.Enova.ImportZLA.Tests
             Assert.Single(baza.Nieobecnosci("80010112345"));
             Assert.Single(baza.Nieobecnosci("85020254321"));
             string[] kopie = Directory.GetFiles(folder, "*.xml");
-            Assert.Equal(2, kopie.Length);
+            Assert.Equal(Directory.GetFiles(Platnik.Folder).Length, kopie.Length);
             foreach (string kopia in kopie)
             {
                 new TestWorker { Task = task, Session = baza.Session, Params = new TestImportParams(new Context(baza.Session)) { Plik = kopia } }.TestImport();

@@ -207,7 +207,6 @@ namespace Soneta.Business
 
     public enum ActionTarget
     {
-        Menu,
         ToolbarWithText
     }
 
