@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace Soneta.Types
 {
-    public readonly struct Date
+    public readonly struct Date : IComparable<Date>
     {
         private readonly DateTime value;
 
@@ -39,6 +39,7 @@ namespace Soneta.Types
             return ok;
         }
 
+        public int CompareTo(Date other) => value.CompareTo(other.value);
         public override bool Equals(object obj) => obj is Date date && date.value == value;
         public override int GetHashCode() => value.GetHashCode();
         public override string ToString() => ToString("yyyy-MM-dd");
