@@ -126,7 +126,7 @@ namespace DorbeNor.Enova.ImportZLA
             if (typeof(T).IsEnum) {
                 output = value.ToString();   
             }
-            return ((AttributeType) typeToEnumMethodInfo.Invoke(null, new object[] { output.GetType() }), output);
+            return ((AttributeType) typeToEnumMethodInfo.Invoke(null, new object[] { output?.GetType() ?? typeof(T) }), output);
         }
     }
 }

@@ -210,6 +210,7 @@ namespace DorbeNor.Enova.ImportZLA
                             periody -= dokument.DaneDokumentu.OkresWSzpitaluEnova;
                             if (!DodajNieobecnosc(pracownik, zwolnienieChorobowe, dokument.DaneDokumentu.OkresWSzpitaluEnova, true, PrzyczynaZwolnienia.Nieznana, dokument.DaneDokumentu.SeriaNumer, dokument.DaneDokumentu.DataWystawieniaEnova, ilosc, dokument.DaneDokumentu.KodChorobyEnova, dokument))
                             {
+                                t.Commit();
                                 return;
                             }
                         }
@@ -217,6 +218,7 @@ namespace DorbeNor.Enova.ImportZLA
                         {
                             if (!DodajNieobecnosc(pracownik, zwolnienieChorobowe, okresDoWstawienia, false, PrzyczynaZwolnienia.Nieznana, dokument.DaneDokumentu.SeriaNumer, dokument.DaneDokumentu.DataWystawieniaEnova, ilosc, dokument.DaneDokumentu.KodChorobyEnova, dokument))
                             {
+                                t.Commit();
                                 return;
                             }
                         }
@@ -253,6 +255,7 @@ namespace DorbeNor.Enova.ImportZLA
                             periody -= dokument.DaneDokumentu.OkresWSzpitaluEnova;
                             if (!DodajNieobecnosc(pracownik, zwolnienieOpiekaNadDzieckiem, dokument.DaneDokumentu.OkresWSzpitaluEnova, true, przyczyna, dokument.DaneDokumentu.SeriaNumer, dokument.DaneDokumentu.DataWystawieniaEnova, ilosc, "", dokument))
                             {
+                                t.Commit();
                                 return;
                             }
                         }
@@ -260,6 +263,7 @@ namespace DorbeNor.Enova.ImportZLA
                         {
                             if (!DodajNieobecnosc(pracownik, zwolnienieOpiekaNadDzieckiem, okresDoWstawienia, false, przyczyna, dokument.DaneDokumentu.SeriaNumer, dokument.DaneDokumentu.DataWystawieniaEnova, ilosc, "", dokument))
                             {
+                                t.Commit();
                                 return;
                             }
                         }

@@ -42,6 +42,7 @@ namespace DorbeNor.Enova.ImportZLA
             {
                 Trace.WriteLine(komunikat);
             }
+            client1.Close();
             if (raporty != null)
             {
 
@@ -62,6 +63,7 @@ namespace DorbeNor.Enova.ImportZLA
                         }
                         catch (Exception ex) when (ex.Message == "Incorrect Password")
                         {
+                            zipArchive.Dispose();
                             zipArchive = new ZipArchive { CheckCrc = false };
                             continue;
                         }
@@ -73,6 +75,7 @@ namespace DorbeNor.Enova.ImportZLA
                     {
                         yield return XmlModels.RaportEzla.Deserialize<XmlModels.RaportEzla>(zipArchiveItem.DataStream);
                     }
+                    zipArchive.Dispose();
                 }
             }
         }

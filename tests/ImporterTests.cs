@@ -63,6 +63,12 @@ namespace DorbeNor.Enova.ImportZLA.Tests
             Assert.Equal(new[] { (Okres(1, 3), false), (Okres(4, 8), true), (Okres(9, 14), false) },
                 baza.Nieobecnosci("80010112345").Select(n => (n.Okres, n.Zwolnienie.LeczenieSzpitalne)).OrderBy(n => n.Okres.From));
             Assert.All(baza.Nieobecnosci("80010112345"), n => Assert.Equal(("ZA1", "J06", baza.Chorobowe), (n.Zwolnienie.Numer, n.Zwolnienie.KodChoroby, n.Definicja)));
+
+            baza.Pracownik("90010112345", "Nowak");
+            var bezSzpitala = Baza.Dokument("90010112345", "2024-03-01", "2024-03-14");
+            bezSzpitala.DaneDokumentu.OkresWSzpitalu = null;
+            Importuj(bezSzpitala);
+            Assert.Equal(Okres(1, 14), Assert.Single(baza.Nieobecnosci("90010112345")).Okres);
         }
 
         [Fact]
@@ -92,6 +98,12 @@ namespace DorbeNor.Enova.ImportZLA.Tests
             Assert.StartsWith("istnieje już inna nieobecność", Assert.Single(Importuj(Baza.Dokument("80010112345", "2024-03-06", "2024-03-12", "2"))));
 
             Assert.Equal(new[] { "ZA1", "ZA1", "ZA1" }, baza.Nieobecnosci("80010112345").Select(n => n.Zwolnienie.Numer));
+
+            baza.Pracownik("90010112345", "Nowak");
+            Importuj(Baza.Dokument("90010112345", "2024-03-10", "2024-03-12", "1"));
+            string[] opisy = Importuj(Baza.Dokument("90010112345", "2024-03-01", "2024-03-14", "2", szpitalOd: "2024-03-04", szpitalDo: "2024-03-08"));
+            Assert.Equal(2, opisy.Count(o => o.StartsWith("Dodana nieobecność (ZA2)")));
+            Assert.Equal(new[] { "ZA1", "ZA2", "ZA2" }, baza.Nieobecnosci("90010112345").Select(n => n.Zwolnienie.Numer));
         }
 
         [Fact]

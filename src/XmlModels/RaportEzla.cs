@@ -108,8 +108,8 @@ namespace DorbeNor.Enova.ImportZLA.XmlModels
         {
             get
             {
-                if (Soneta.Types.Date.TryParse(OkresWSzpitalu.DataOd, System.Globalization.CultureInfo.InvariantCulture, out Soneta.Types.Date dataOd) &&
-                    Soneta.Types.Date.TryParse(OkresWSzpitalu.DataDo, System.Globalization.CultureInfo.InvariantCulture, out Soneta.Types.Date dataDo))
+                if (Soneta.Types.Date.TryParse(OkresWSzpitalu?.DataOd, System.Globalization.CultureInfo.InvariantCulture, out Soneta.Types.Date dataOd) &&
+                    Soneta.Types.Date.TryParse(OkresWSzpitalu?.DataDo, System.Globalization.CultureInfo.InvariantCulture, out Soneta.Types.Date dataDo))
                 {
                     return new Soneta.Types.FromTo(dataOd, dataDo);
                 }

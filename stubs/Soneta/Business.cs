@@ -1,7 +1,8 @@
 /*
  * Stand-in for the host's Soneta.Business: one in-memory database per Login, shared by every
- * session it creates; transactions and Save keep nothing apart. Only what the add-in, the example
- * and the tests call.
+ * session it creates. A transaction that ends without Commit takes back the rows added or deleted
+ * in it (edited fields stay); Save keeps nothing apart. Only what the add-in, the example and the
+ * tests call.
  */
 using System;
 using System.Collections.Generic;
@@ -47,7 +48,7 @@ namespace Soneta.Business
 
         public Row this[GuidedRow row] => row;
 
-        public ITransaction Logout(bool editMode) => new Transaction();
+        public ITransaction Logout(bool editMode) => new Transaction(Login.Wiersze);
 
         public T AddRow<T>(T row) where T : Row
         {
@@ -68,9 +69,26 @@ namespace Soneta.Business
 
         private class Transaction : ITransaction
         {
-            public void Commit() { }
-            public void CommitUI() { }
-            public void Dispose() { }
+            private readonly List<Row> wiersze;
+            private List<Row> przed;
+
+            public Transaction(List<Row> wiersze)
+            {
+                this.wiersze = wiersze;
+                przed = wiersze.ToList();
+            }
+
+            public void Commit() => przed = null;
+            public void CommitUI() => przed = null;
+
+            public void Dispose()
+            {
+                if (przed != null)
+                {
+                    wiersze.Clear();
+                    wiersze.AddRange(przed);
+                }
+            }
         }
     }
 

@@ -1,7 +1,8 @@
 /*
  * Stand-in for Syncfusion.Compression.Zip.ZipArchive (a paid library, not served here): a wrapper
  * over SharpZipLib that opens password-protected archives (ZipCrypto or AES). The entries are
- * extracted during Open, and a wrong or missing password throws "Incorrect Password".
+ * extracted during Open, and a wrong or missing password throws "Incorrect Password". Dispose
+ * releases the extracted entries.
  */
 using System;
 using System.Collections.Generic;
@@ -10,7 +11,7 @@ using ICSharpCode.SharpZipLib.Zip;
 
 namespace Syncfusion.Compression.Zip
 {
-    public class ZipArchive
+    public class ZipArchive : IDisposable
     {
         private readonly List<ZipArchiveItem> items = new List<ZipArchiveItem>();
 
@@ -38,6 +39,13 @@ namespace Syncfusion.Compression.Zip
                 items.Clear();
                 throw new Exception("Incorrect Password", ex);
             }
+        }
+
+        public void Dispose()
+        {
+            foreach (ZipArchiveItem item in items)
+                item.DataStream.Dispose();
+            items.Clear();
         }
     }
 
