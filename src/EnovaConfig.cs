@@ -103,10 +103,10 @@ namespace DorbeNor.Enova.ImportZLA
             if (typeof(T).IsEnum && Enum.GetNames(typeof(T)).Contains(nodeValue.ToString())) {
                 return (T)Enum.Parse(typeof(T), nodeValue.ToString());
             } else {
-                if (nodeValue is Guid gunid) {
+                if (nodeValue is Guid guid) {
                     if (typeof(T) != typeof(System.Guid)) {
-                        if (session.Tables[typeof(T)] is GuidedTable table && table.Contains(gunid)) {
-                            return (T)(object)table[gunid];
+                        if (session.Tables[typeof(T)] is GuidedTable table && table.Contains(guid)) {
+                            return (T)(object)table[guid];
                         } else {
                             return defaultValue;
                         }

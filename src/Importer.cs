@@ -102,10 +102,10 @@ namespace DorbeNor.Enova.ImportZLA
             {
                 nieobecnosc.Zwolnienie.LeczenieSzpitalne = true;
             }
-            string[] seriaNumerSpited = seriaNumer.Split('/');
+            string[] seriaNumerSplit = seriaNumer.Split('/');
             if (nieobecnosc.IsVisibleZwolnienie() && !nieobecnosc.BlokadaOkresu)
             {
-                nieobecnosc.Zwolnienie.Numer = seriaNumerSpited.First();
+                nieobecnosc.Zwolnienie.Numer = seriaNumerSplit.First();
                 nieobecnosc.Zwolnienie.ZwolnienieWystawione = nieobecnosc.Zwolnienie.ZwolnienieDostarczone = dataWystawienia;
             }
             if (!string.IsNullOrEmpty(kodChoroby) && !nieobecnosc.Zwolnienie.IsReadOnlyKodChoroby())

@@ -229,9 +229,9 @@ namespace DorbeNor.Enova.ImportZLA
 
             // The disk copy gets the same bytes as the attachment, so it is encrypted whenever a
             // password is set.
-            using (var stream0 = new MemoryStream(bytes))
+            using (var raportStream = new MemoryStream(bytes))
             {
-                SaveOnDisk(session, stream0);
+                SaveOnDisk(session, raportStream);
             }
             return bytes;
         }
@@ -299,9 +299,9 @@ namespace DorbeNor.Enova.ImportZLA
         /// </summary>
         public static void Import(Task task, Session session, RaportEzla raport, bool worker = false)
         {
-            using (var session0 = session.Login.CreateSession(false, true))
+            using (var importSession = session.Login.CreateSession(false, true))
             {
-                var importer = new Importer(session0);
+                var importer = new Importer(importSession);
                 if (worker)
                     Raport = new List<RaportImportZLA>();
 
@@ -322,7 +322,7 @@ namespace DorbeNor.Enova.ImportZLA
                     catch (Exception ex)
                     {
                         // Before rethrowing, the failing document's series and number and its
-                        // serialized XML go to the job log. The rethrow skips session0.Save, so
+                        // serialized XML go to the job log. The rethrow skips importSession.Save, so
                         // nothing from this report is saved.
                         AddToLog(task, $"{ex.Message}{Environment.NewLine} Nie dodano nieobecnosci: {doc.DaneDokumentu.SeriaNumer}{Environment.NewLine}{RaportEzla.Serialize(doc)}");
                         throw;
@@ -330,9 +330,9 @@ namespace DorbeNor.Enova.ImportZLA
                 }
 
                 if (worker)
-                    SendLogsEmail(session0);
+                    SendLogsEmail(importSession);
 
-                session0.Save();
+                importSession.Save();
             }
         }
 
@@ -342,9 +342,9 @@ namespace DorbeNor.Enova.ImportZLA
         /// </summary>
         public static void Import(Session session, RaportEzla raport, bool worker = false)
         {
-            using (var session0 = session.Login.CreateSession(false, true))
+            using (var importSession = session.Login.CreateSession(false, true))
             {
-                var importer = new Importer(session0);
+                var importer = new Importer(importSession);
                 if (worker)
                     Raport = new List<RaportImportZLA>();
 
@@ -369,9 +369,9 @@ namespace DorbeNor.Enova.ImportZLA
                 }
 
                 if(worker)
-                    SendLogsEmail(session0);
+                    SendLogsEmail(importSession);
 
-                session0.Save();
+                importSession.Save();
             }
         }
     }

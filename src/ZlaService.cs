@@ -30,19 +30,19 @@ namespace DorbeNor.Enova.ImportZLA
             // 100 × 1024 × 1024 = 104,857,600 bytes, the largest response accepted.
             binding.MaxReceivedMessageSize = 100 * 1024 * 1024;
             EndpointAddress endpointAddress = new EndpointAddress(new Uri(config.Endpoint));
-            RaportyZlaService.wsdlPlatnikRaportyZla_PortTypeClient client1 = new RaportyZlaService.wsdlPlatnikRaportyZla_PortTypeClient(binding, endpointAddress);
-            client1.ClientCredentials.UserName.UserName = "b2b_platnik_raporty_zla";
-            client1.ClientCredentials.UserName.Password = "PASSWORD_PLACEHOLDER";
+            RaportyZlaService.wsdlPlatnikRaportyZla_PortTypeClient client = new RaportyZlaService.wsdlPlatnikRaportyZla_PortTypeClient(binding, endpointAddress);
+            client.ClientCredentials.UserName.UserName = "b2b_platnik_raporty_zla";
+            client.ClientCredentials.UserName.Password = "PASSWORD_PLACEHOLDER";
             string komunikat;
             RaportyZlaService.Raport[] raporty;
             // The start date is today plus DataOdOffset; the default of -29 starts the window 29
             // days back. A result other than "0" is only traced, and any returned reports are
             // still processed.
-            if (client1.pobierzRaporty(DateTime.Today.AddDays(config.DataOdOffset), config.Login, config.Haslo, config.Nip, out komunikat, out raporty) != "0")
+            if (client.pobierzRaporty(DateTime.Today.AddDays(config.DataOdOffset), config.Login, config.Haslo, config.Nip, out komunikat, out raporty) != "0")
             {
                 Trace.WriteLine(komunikat);
             }
-            client1.Close();
+            client.Close();
             if (raporty != null)
             {
 
