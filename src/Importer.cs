@@ -291,8 +291,7 @@ namespace DorbeNor.Enova.ImportZLA
             }
             else
             {
-                FromTo nowyOkres = okres;
-                if (nowyOkres == FromTo.Empty)
+                if (okres == FromTo.Empty)
                 {
                     if (nieobecnosc.ID > 0)
                     {
@@ -301,7 +300,7 @@ namespace DorbeNor.Enova.ImportZLA
                 }
                 else
                 {
-                    nieobecnosc.Okres = nowyOkres;
+                    nieobecnosc.Okres = okres;
                 }
             }
 

@@ -65,8 +65,7 @@ namespace DorbeNor.Enova.ImportZLA
         {
             try
             {
-                var task = calculator.Task;
-                Task = task;
+                Task = calculator.Task;
                 Raport = new List<RaportImportZLA>();
                 using (var session = calculator.Session.Login.CreateSession(false, true))
                 {
@@ -278,7 +277,7 @@ namespace DorbeNor.Enova.ImportZLA
                     var scheduleItemTable = CoreModule.GetInstance(logSession).ScheduleItems;
                     // The task row is fetched again through logSession because rows are used
                     // within their own session.
-                    foreach (ScheduleItem scheduleItem in scheduleItemTable.WgHost[(IScheduleAutoJob)logSession[(GuidedRow)task]])
+                    foreach (ScheduleItem scheduleItem in scheduleItemTable.WgHost[(IScheduleAutoJob)logSession[task]])
                     {
                         SchedulerSettings schedulerSettings = CoreModule.GetInstance(logSession).Config.SchedulerSettings;
                         IJobInvokeLogServiceParams jobInvokeLogServiceParams = schedulerSettings.IsMaxEntriesCountEnabled ? Factories.MakeJobInvokeLogServiceParams(logSession, schedulerSettings.MaxEntriesCount) : Factories.MakeJobInvokeLogServiceParams(logSession);
