@@ -267,10 +267,7 @@ namespace DorbeNor.Enova.ImportZLA.XmlModels
         [XmlElement(ElementName = "liczbaDokumentowEzla")]
         public string? LiczbaDokumentowEzla { get; set; }
     }
-}
 
-namespace DorbeNor.Enova.ImportZLA.XmlModels
-{
     [XmlRootAttribute(ElementName = "raportEzla")]
     public class RaportEzla
     {
